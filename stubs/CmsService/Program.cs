@@ -41,10 +41,16 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
     return IssueToken(form["grant_type"], form["client_id"], form["client_secret"], null);
 });
 
+// The filter looks the caller up once and keeps the identity for the endpoint in Items.
 var contentTypesApi = app.MapGroup("/_cms/preview1/contenttypes").AddEndpointFilter(async (context, next) =>
-    Caller(context.HttpContext) is null
-        ? Problem(StatusCodes.Status401Unauthorized, "Unauthorized", "A valid bearer token is required.")
-        : await next(context));
+{
+    if (Caller(context.HttpContext) is not { } caller)
+    {
+        return Problem(StatusCodes.Status401Unauthorized, "Unauthorized", "A valid bearer token is required.");
+    }
+    context.HttpContext.Items["caller"] = caller;
+    return await next(context);
+});
 
 contentTypesApi.MapGet("", () => Results.Json(contentTypes.Values.OrderBy(type => type.Key, StringComparer.Ordinal)));
 
@@ -68,7 +74,7 @@ contentTypesApi.MapPost("", (HttpContext context, ContentTypeInput input) =>
             extensions: new Dictionary<string, object?> { ["code"] = "InvalidModel" });
     }
 
-    var type = new ContentType(input.Key!, input.BaseType!, Caller(context)!);
+    var type = new ContentType(input.Key!, input.BaseType!, (string)context.Items["caller"]!);
     return contentTypes.TryAdd(type.Key, type)
         ? Results.Created($"/_cms/preview1/contenttypes/{type.Key}", type)
         : Problem(StatusCodes.Status409Conflict, "Conflict", $"A content type with the key '{type.Key}' already exists.");
