@@ -7,6 +7,7 @@
  * the request body.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
@@ -23,7 +24,7 @@ namespace Dalnonix.Cms.Preview1.Security
     /// </summary>
     internal sealed class OauthTokenHandler : IDisposable
     {
-        private readonly Dictionary<string, Token> _cachedTokens = new(StringComparer.Ordinal);
+        private readonly ConcurrentDictionary<string, Token> _cachedTokens = new(StringComparer.Ordinal);
 
         private readonly SemaphoreSlim _lock = new(1);
 

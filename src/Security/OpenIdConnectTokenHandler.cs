@@ -7,6 +7,7 @@
  * credentials and caches the result with an absolute expiry. When the options lack an authority,
  * client id, secret or scope, it returns an empty string.
  */
+using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Json;
 using Microsoft.Extensions.Options;
@@ -25,7 +26,7 @@ internal sealed class OpenIdConnectTokenHandler : IDisposable
     /// Cached tokens, keyed by client id with ordinal comparison; an entry stays after it expires
     /// and is overwritten by the next fetch.
     /// </summary>
-    private readonly Dictionary<string, Token> _cachedTokens = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, Token> _cachedTokens = new(StringComparer.Ordinal);
     private readonly SemaphoreSlim _lock = new(1);
     /// <summary>
     /// Upper bound on waiting for the semaphore; when it elapses, WaitAsync returns false and the
