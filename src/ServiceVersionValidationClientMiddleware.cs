@@ -38,11 +38,12 @@ namespace Dalnonix.Cms.Preview1
             if (!TryValidateVersion(response.Message) && request.Message.RequestUri is not null)
             {
                 var httpClient = _httpClientFactory.CreateDefaultClient();
-                var head = new HttpRequestMessage(HttpMethod.Head, new Uri(request.Message.RequestUri, "/_cms/preview1/info"));
+                using var head = new HttpRequestMessage(HttpMethod.Head, new Uri(request.Message.RequestUri, "/_cms/preview1/info"));
+                using var headResponse = await httpClient.SendAsync(head, request.CancellationToken);
 
                 // TryValidateVersion can throw here too, so an info response with an incompatible
                 // header raises InvalidOperationException rather than CmsException.
-                if (!TryValidateVersion(await httpClient.SendAsync(head, request.CancellationToken)))
+                if (!TryValidateVersion(headResponse))
                 {
 
                     throw new CmsException($"Unable to reach a valid service at '{request.Message.RequestUri}'. Please check your configuration.");
@@ -73,7 +74,7 @@ namespace Dalnonix.Cms.Preview1
                     // Check that the service contract version is at least the minimum supported version
                     if (contractVersion < MinContractVersion)
                     {
-                        var serviceContractVersion = contractVersion.ToString(3); // just the {major}.{minor}.{build} part
+                        var serviceContractVersion = contractVersion.ToString(contractVersion.Build < 0 ? 2 : 3); // just the {major}.{minor}[.{build}] part
                         var clientContractVersion = ServiceInfo.ContractVersion.ToString(3); // just the {major}.{minor}.{build} part
                         throw new InvalidOperationException($"The client version ({clientContractVersion}) is not compatible with the version of the service ({serviceContractVersion}) at the configured address.");
                     }
