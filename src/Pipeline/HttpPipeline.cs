@@ -20,9 +20,17 @@ internal static class HttpPipeline
         // This client is owned by the returned pipeline; the other overload leaves disposal of a
         // passed-in client to its caller.
         var httpClient = new HttpClient();
-        return new DisposablePipeline(
-            Create(httpClient, options),
-            httpClient);
+        try
+        {
+            return new DisposablePipeline(
+                Create(httpClient, options),
+                httpClient);
+        }
+        catch
+        {
+            httpClient.Dispose();
+            throw;
+        }
     }
 
     public static IHttpPipeline Create(HttpClient client, CmsClientOptions options)
