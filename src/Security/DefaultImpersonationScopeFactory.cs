@@ -9,11 +9,11 @@ namespace Dalnonix.Cms.Preview1.Security
 {
     internal sealed class DefaultImpersonationScopeFactory : IImpersonationScopeFactory
     {
-        private static readonly AsyncLocal<ImpersonationScope?> Scope = new AsyncLocal<ImpersonationScope?>();
+        internal static readonly AsyncLocal<ImpersonationScope?> Scope = new AsyncLocal<ImpersonationScope?>();
 
         public ImpersonationScope CreateScope(string actAs)
         {
-            Scope.Value = new ImpersonationScope(actAs);
+            Scope.Value = new ImpersonationScope(actAs) { Outer = Scope.Value };
             return Scope.Value;
         }
 
@@ -29,11 +29,17 @@ namespace Dalnonix.Cms.Preview1.Security
 
         public string? ActAs { get; private set; }
 
+        internal ImpersonationScope? Outer { get; init; }
+
         public void Dispose()
         {
-            // Clearing ActAs rather than the AsyncLocal leaves the scope current with a null
-            // identity, which the token handler treats as no impersonation.
+            // Clears ActAs and makes the scope this one was created in current again, so the
+            // token handler acts as that scope's identity, or as none after the outermost.
             ActAs = null;
+            if (DefaultImpersonationScopeFactory.Scope.Value == this)
+            {
+                DefaultImpersonationScopeFactory.Scope.Value = Outer;
+            }
             GC.SuppressFinalize(this);
         }
     }
