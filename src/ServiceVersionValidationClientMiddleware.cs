@@ -38,7 +38,7 @@ namespace Dalnonix.Cms.Preview1
             if (!TryValidateVersion(response.Message) && request.Message.RequestUri is not null)
             {
                 var httpClient = _httpClientFactory.CreateDefaultClient();
-                using var head = new HttpRequestMessage(HttpMethod.Head, new Uri(request.Message.RequestUri, "/_cms/preview1/info"));
+                using var head = new HttpRequestMessage(HttpMethod.Head, new Uri(request.Message.RequestUri, ServiceInfo.HealthCheckPath));
                 using var headResponse = await httpClient.SendAsync(head, request.CancellationToken);
 
                 // TryValidateVersion can throw here too, so an info response with an incompatible
