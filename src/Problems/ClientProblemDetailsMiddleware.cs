@@ -69,9 +69,9 @@ internal sealed class ClientProblemDetailsMiddleware : HttpPipelineMiddleware
         }
 
         // A registered mapping for the problem code takes priority over every case below.
-        if (ClientProblemDetailsExceptionFactory.TryGetException(details, out var ex2))
+        if (ClientProblemDetailsExceptionFactory.TryGetException(details, out var mappedException))
         {
-            throw ex2;
+            throw mappedException;
         }
 
         // Cases are tried in order, so a 409 whose code is InvalidModel becomes a
