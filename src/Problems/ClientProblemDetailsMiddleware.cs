@@ -77,7 +77,7 @@ internal sealed class ClientProblemDetailsMiddleware : HttpPipelineMiddleware
         // Cases are tried in order, so a 409 whose code is InvalidModel becomes a
         // ConflictingResourceException, while a 400 with code InvalidModel becomes an
         // InvalidModelException carrying the field errors.
-        switch (details?.Status)
+        switch (details.Status)
         {
             case (int)HttpStatusCode.NotFound:
             // A problem code of NotFound maps to not found whatever the status.
@@ -97,7 +97,7 @@ internal sealed class ClientProblemDetailsMiddleware : HttpPipelineMiddleware
             case (int)HttpStatusCode.InternalServerError:
                 throw new CmsException($"The service endpoint encountered an internal error (500): {details.Message()}", CreateHttpException(details));
             default:
-                throw new CmsException(details!.Message(), CreateHttpException(details));
+                throw new CmsException(details.Message(), CreateHttpException(details));
         }
     }
 
